@@ -22,7 +22,6 @@ namespace SpareDesktopAgent
             url = creative.Url;
             Text = creative.Brand;
             StartPosition = FormStartPosition.Manual;
-            MaximizeBox = false;
             Padding = new Padding(8);
             Button cta = new Button { Text = creative.Cta, AutoSize = true };
             cta.Click += OnCtaClick;
@@ -51,7 +50,7 @@ namespace SpareDesktopAgent
         internal long VisibleMilliseconds => visibleClock.ElapsedMilliseconds;
 
         /// <summary>
-        /// Shows the card topmost on the working area of the target window's screen (IntPtr.Zero: the primary one).
+        /// Shows the card topmost on the target window's screen; IntPtr.Zero is the primary one.
         /// </summary>
         internal void ShowForTarget(IntPtr target)
         {
@@ -83,7 +82,7 @@ namespace SpareDesktopAgent
         }
 
         /// <summary>
-        /// The once-a-second heartbeat: brings the visible time up to date and, with true, keeps the card on top.
+        /// Once a second: brings the visible time up to date and, with true, keeps the card on top.
         /// </summary>
         internal void Pulse(bool keepOnTop)
         {

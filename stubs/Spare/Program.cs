@@ -1,5 +1,4 @@
-// Stand-in for the Spare desktop client, which isn't here: a process named "Spare" that the
-// overlay's host check finds. It does nothing and runs until it is ended.
+// Stand-in for the Spare desktop client, which isn't here: a process named "Spare" that idles until ended.
 using System.Threading;
 
 namespace Spare
