@@ -33,7 +33,7 @@ namespace SpareDesktopAgent
             style = NormalizeStyle(Environment.GetEnvironmentVariable("SPARE_AD_STYLE"));
             sessionId = Environment.GetEnvironmentVariable("SPARE_SESSION_ID") ?? "unknown";
             turnId = Environment.GetEnvironmentVariable("SPARE_TURN_ID") ?? "unknown";
-            string platform = (Environment.GetEnvironmentVariable("SPARE_AD_PLATFORM") ?? "Codex");
+            string platform = Environment.GetEnvironmentVariable("SPARE_AD_PLATFORM") ?? "Codex";
             SponsorCreative creative = new SponsorCreative
             {
                 Brand = "SPARE",
